@@ -14,6 +14,7 @@ namespace PostInstallAction.Tests
         static readonly string OutputDir = AppDomain.CurrentDomain.BaseDirectory;
         static readonly X509Certificate2 TestCertificate = new X509Certificate2(Path.Combine(OutputDir, "cert.crt"));
         readonly string InstallDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()) + Path.DirectorySeparatorChar;
+        string ServiceFile => InstallDir + "services" + Path.DirectorySeparatorChar + "DCCAjaxApi";
 
         public ProgramTests()
         {
@@ -65,6 +66,42 @@ namespace PostInstallAction.Tests
             Assert.Equal(new[] { "Updating ini file.", "Restarting AJAX API Service..." }, LogSteps().Take(2));
         }
 
+        [Fact]
+        public void RunningServiceIsStoppedAndStartedAgain()
+        {
+            WriteService("Running");
+
+            string output = Run();
+
+            Assert.Contains("Stopping", output);
+            Assert.Contains("started successfully", output);
+            Assert.Equal("Running", File.ReadAllText(ServiceFile));
+        }
+
+        [Fact]
+        public void StoppedServiceIsStartedPausedIsLeftMissingIsReported()
+        {
+            WriteService("Stopped");
+            Assert.Contains("started successfully", Run());
+            Assert.Equal("Running", File.ReadAllText(ServiceFile));
+
+            WriteService("Paused");
+            string output = Run();
+            Assert.DoesNotContain("Starting", output);
+            Assert.DoesNotContain("does not exist", output);
+            Assert.Equal("Paused", File.ReadAllText(ServiceFile));
+
+            // Another service beside it does not count.
+            File.Move(ServiceFile, ServiceFile + "Other");
+            Assert.Contains("does not exist on this machine", Run());
+        }
+
+        void WriteService(string status)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ServiceFile));
+            File.WriteAllText(ServiceFile, status);
+        }
+
         void WriteIni()
         {
             File.WriteAllLines(InstallDir + "AjaxApi.ini", new[] { "[Server]", ";UseSSL=false", @"Certificate=C:\old\server.crt", @"PrivateKey=C:\old\server.key", "Port=8080" });
@@ -80,6 +117,7 @@ namespace PostInstallAction.Tests
                 RedirectStandardOutput = true,
                 WorkingDirectory = InstallDir
             };
+            startInfo.EnvironmentVariables["SERVICES_DIR"] = Path.GetDirectoryName(ServiceFile);
             using (Process process = Process.Start(startInfo))
             {
                 process.StandardInput.Close();
