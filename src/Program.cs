@@ -35,7 +35,7 @@ namespace PostInstallAction
                     string text = File.ReadAllText(iniFile);
 
                     //replace UseSSL's value: true or false with true.
-                    text = Regex.Replace(text, @";.*UseSSL.*=.*[true|false]", "UseSSL=true", RegexOptions.IgnoreCase);
+                    text = Regex.Replace(text, @";?.*?UseSSL.*?=.*?(true|false)", "UseSSL=true", RegexOptions.IgnoreCase);
 
                     //replace Certificate=******.crt with Certificate=.....................\cert.crt
                     text = Regex.Replace(text, "Certificate.+\\.crt", String.Concat("Certificate=", InstalledDir, "cert.crt"), RegexOptions.IgnoreCase);

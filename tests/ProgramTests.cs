@@ -41,6 +41,11 @@ namespace PostInstallAction.Tests
             Assert.True(StoreHoldsTestCertificate());
             Assert.Equal(new[] { "Updating ini file.", "Done updating ini file.", "Installing certificate...", "Done installing certificate.", "Restarting AJAX API Service..." },
                 LogSteps().Take(5));
+
+            // An uncommented value is turned on too, and text after it is kept.
+            WriteIni("UseSSL=False ; 0 = off, 1 = on");
+            Run();
+            Assert.Equal("UseSSL=true ; 0 = off, 1 = on", File.ReadAllLines(InstallDir + "AjaxApi.ini")[1]);
         }
 
         [Fact]
@@ -102,9 +107,9 @@ namespace PostInstallAction.Tests
             File.WriteAllText(ServiceFile, status);
         }
 
-        void WriteIni()
+        void WriteIni(string useSslLine = ";UseSSL=false")
         {
-            File.WriteAllLines(InstallDir + "AjaxApi.ini", new[] { "[Server]", ";UseSSL=false", @"Certificate=C:\old\server.crt", @"PrivateKey=C:\old\server.key", "Port=8080" });
+            File.WriteAllLines(InstallDir + "AjaxApi.ini", new[] { "[Server]", useSslLine, @"Certificate=C:\old\server.crt", @"PrivateKey=C:\old\server.key", "Port=8080" });
         }
 
         // Starts the program with standard input closed, so that the 'Press enter' pause returns at once.
