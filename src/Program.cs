@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
 
@@ -67,9 +68,9 @@ namespace PostInstallAction
                 string certificatePath = InstalledDir + "cert.crt";
                 // Writing to the LocalMachine Root store needs administrator rights. Failures are
                 // caught below, so the service restart still runs.
-                System.Security.Cryptography.X509Certificates.X509Store store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.Root, System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine);
-                store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
-                store.Add(new System.Security.Cryptography.X509Certificates.X509Certificate2(System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromCertFile(certificatePath)));
+                X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(new X509Certificate2(X509Certificate.CreateFromCertFile(certificatePath)));
                 store.Close();
                 DisplayInfoMessage("Done installing certificate.");
             }
@@ -87,7 +88,7 @@ namespace PostInstallAction
                 LogInfo("Restarting AJAX API Service...");
                 if (ServiceExists("DCCAjaxApi"))
                 {
-                    System.ServiceProcess.ServiceController controller = new ServiceController("DCCAjaxApi");
+                    ServiceController controller = new ServiceController("DCCAjaxApi");
                     // A service in a pending or paused state is neither stopped nor started.
                     if (controller.Status == ServiceControllerStatus.Running)
                     {
